@@ -45,6 +45,8 @@ int main(int argc, char **argv)
     close(fd);
     int *p = MapViewOfFile(OpenFileMappingA(0, 0, "UnityCapture_Data"), 0, 0, 0, 0);
     p[0] = cap;
+    char tmp[4096];
+    snprintf(tmp, sizeof tmp, "%s.tmp", argv[1]);
     for (int i = 0; i < veces; i++, usleep(100000))
     {
         SetEvent(quiere);
@@ -52,8 +54,6 @@ int main(int argc, char **argv)
         WaitForSingleObject(mutex, 1000);
         int w = p[1], h = p[2], paso = p[3];
         unsigned char *px = (unsigned char *)(p + 8);
-        char tmp[4096];
-        snprintf(tmp, sizeof tmp, "%s.tmp", argv[1]);
         FILE *f = fopen(tmp, "wb");
         fprintf(f, "P6\n%d %d\n255\n", w, h);
         for (int y = 0; y < h; y++)

@@ -30,7 +30,7 @@ static const char *Ruta(const char *nombre)
 }
 
 void *OpenMutexA(unsigned acceso, int hereda, const char *nombre) { return Nuevo(sem_open(Ruta(nombre), 0), -1); }
-void *OpenEventA(unsigned acceso, int hereda, const char *nombre) { return Nuevo(sem_open(Ruta(nombre), 0), -1); }
+void *OpenEventA(unsigned acceso, int hereda, const char *nombre) { return OpenMutexA(acceso, hereda, nombre); }
 
 void *CreateEventA(void *sa, int manual, int inicial, const char *nombre)
 {
