@@ -156,7 +156,7 @@ internal static class VtCam
             p[6] = 0;
             p[7] = 1500;
             // The pixels start after the eight int header fields, which take 8 × 4 = 32 bytes.
-            var dst = (byte*)((IntPtr)pMem + 32);
+            var dst = (byte*)(pMem + 32);
             fixed (byte* s0 = src)
             {
                 for (int y = 0; y < h; y++)
