@@ -97,7 +97,7 @@ internal static class VtCam
         {
             while (true)
             {
-                if (!Llenar(stdin, cab, 8)) break;
+                if (!Llenar(stdin, cab, cab.Length)) break;
                 int w = BitConverter.ToInt32(cab, 0), h = BitConverter.ToInt32(cab, 4);
                 // Bad sizes stop the reader. The 3840×2160 limit caps a frame at 33,177,600 bytes,
                 // so w*h*4 cannot overflow an int.
