@@ -108,11 +108,13 @@ public class Trabajos
     [Fact]
     public void SigueALaCamara()
     {
+        // Una cámara muerta por SIGKILL deja sus nombres; con COUNT 0 la cámara los quita y sale.
+        Camara("0").Item1.WaitForExit();
         var (prog, lp) = Programa();
         Process cam = null;
         try
         {
-            Assert.False(lp.TryTake(out _, 1500));
+            Assert.False(lp.TryTake(out var s, 1500), s);
             (cam, _) = Camara();
             Hasta(lp, "on");
             Parar(cam);
